@@ -1,0 +1,59 @@
+using System;
+using System.Text;
+using System.Net.Sockets;
+using System.Net;
+
+namespace xCall
+{
+    /// <summary>
+    /// Broadcasts a fixed probe over UDP and takes the first reply as the server's answer; the
+    /// reply is expected as "ACK &lt;address&gt;" separated by a space.
+    /// </summary>
+    public class AutoDiscoveryClient
+    {
+        private int AutoDiscoveryTimeout = 10000;
+        UdpClient _upd;
+        byte[] packetBytes = new byte[] { 0x41, 0x42, 0x43 };
+
+        public AutoDiscoveryClient()
+        {
+            _upd = new UdpClient();
+            _upd.EnableBroadcast = true;
+            _upd.Client.ReceiveTimeout = AutoDiscoveryTimeout;
+        }
+
+        ~AutoDiscoveryClient()
+        {
+            _upd.Close();
+        }
+
+        /// <summary>
+        /// Returns an empty string when no reply arrives within the receive timeout, so callers
+        /// must treat "" as "not found".
+        /// </summary>
+        public string FindServer(int port)
+        {
+            String answer = "";
+            try
+            {
+                IPEndPoint endPoint = new IPEndPoint(IPAddress.Parse("255.255.255.255"), port);
+                _upd.Send(packetBytes, packetBytes.Length, endPoint);
+                // Blocks for up to AutoDiscoveryTimeout milliseconds (10 seconds) because
+                // ReceiveTimeout is set in the constructor.
+                byte[] buf = _upd.Receive(ref endPoint);
+
+                string s = UTF8Encoding.ASCII.GetString(buf, 0, buf.Length);
+                if (s.Substring(0, 3) == "ACK")
+                {
+                    string[] split = s.Split(' ');
+                    answer = split[1];
+                }
+            }
+            catch (SocketException e)
+            {
+                Log.W("AutoDiscovery::Exception " + e.Message);
+            }
+            return answer;
+        }
+    }
+}
