@@ -1,0 +1,13 @@
+using Xunit;
+
+namespace xCall.Tests
+{
+	public class SettingsTests
+	{
+		[Fact]
+		public void Placeholder()
+		{
+			Assert.True(true);
+		}
+	}
+}
