@@ -188,6 +188,7 @@ namespace xCall
 						_notifyIcon.BalloonTipClicked += new System.EventHandler(BalloonTipClicked);
 						_shutDowntimer.Interval = new TimeSpan(0, 0, 0, 10);
 						_shutDowntimer.Tick += new EventHandler(ShutDowntimer);
+						_shutDowntimer.Start();
 						return;
 					}
 					else
@@ -815,7 +816,7 @@ namespace xCall
 							MakeCall(CommandLine.number);
 						}
 					}
-					_startsFirstTime	= true;
+					_startsFirstTime	= false;
 					SetTitle(null);
 
 					mainDlg.UpdateDisplay();

@@ -36,7 +36,10 @@ namespace xCall
             String answer = "";
             try
             {
-                IPEndPoint endPoint = new IPEndPoint(IPAddress.Parse("255.255.255.255"), port);
+                // The named property DiscoveryAddress sends the probe to one address instead of the broadcast.
+                string address;
+                if (!SettingsDlg.S.GetNamedProperty("DiscoveryAddress", out address)) address = "255.255.255.255";
+                IPEndPoint endPoint = new IPEndPoint(IPAddress.Parse(address), port);
                 _upd.Send(packetBytes, packetBytes.Length, endPoint);
                 // Blocks for up to AutoDiscoveryTimeout milliseconds (10 seconds) because
                 // ReceiveTimeout is set in the constructor.

@@ -157,5 +157,101 @@ namespace xCall
             app.Quit();
             System.Runtime.InteropServices.Marshal.FinalReleaseComObject(app);
         }
+
+        /// <summary>
+        /// Reads the phonebook into the contact store: rows from 3 down, columns as StoreContact
+        /// writes them, until an empty row.
+        /// </summary>
+        public static void ReadTelephoneBook()
+        {
+            if (!SettingsDlg.S.ExcelPhonebookAvailable()) return;
+            ReadTelephoneBook(SettingsDlg.S.ExcelPhonebook);
+        }
+
+        internal static void ReadTelephoneBook(string file)
+        {
+            ReadRows(file, 3, 9, cells =>
+            {
+                Contact c = new Contact();
+                c.FirstName = cells[1];
+                c.SecondName = cells[2];
+                c.Company = cells[3];
+                c.TelHome = cells[4];
+                c.TelMobile = cells[5];
+                c.TelBusiness = cells[6];
+                c.TelHome2 = cells[7];
+                c.TelBusiness2 = cells[8];
+                c.Origin = Contact.OriginEnum.Excel;
+                Contact.AddContact(c, true);
+            });
+        }
+
+        /// <summary>
+        /// Reads the cost centres: rows from 1 down, column A number, column B name. A header row
+        /// has no valid number and drops out in Kostenstelle.
+        /// </summary>
+        public static void ReadKostenstelle()
+        {
+            if (!SettingsDlg.S.ExcelKSTAvailable()) return;
+            ReadKostenstelle(SettingsDlg.S.ExcelKST);
+        }
+
+        internal static void ReadKostenstelle(string file)
+        {
+            // read again on every settings message: keep only the "-" entry
+            Kostenstelle.List.RemoveRange(1, Kostenstelle.List.Count - 1);
+            ReadRows(file, 1, 2, cells => new Kostenstelle(cells[1], cells[0]));
+        }
+
+        /// <summary>
+        /// Hands the first sheet's rows from firstRow down, as the texts of the first columns
+        /// (A...), to useRow until a row is empty.
+        /// </summary>
+        static void ReadRows(string file, int firstRow, int columns, System.Action<string[]> useRow)
+        {
+            object misValue = System.Reflection.Missing.Value;
+            var app = new Microsoft.Office.Interop.Excel.ApplicationClass();
+            var wbs = app.Workbooks;
+            Workbook wb = null;
+            try
+            {
+                wb = wbs.Open(file, misValue, misValue, misValue, misValue, misValue, misValue, misValue, misValue, misValue, misValue, misValue, misValue, misValue, misValue);
+                var ws = wb.Worksheets;
+                var worksheet = (Microsoft.Office.Interop.Excel.Worksheet)ws.get_Item(1);
+                for (int row = firstRow; ; row++)
+                {
+                    string[] cells = new string[columns];
+                    bool empty = true;
+                    for (int i = 0; i < columns; i++)
+                    {
+                        string cell = (char)('A' + i) + row.ToString();
+                        Microsoft.Office.Interop.Excel.Range range = worksheet.get_Range(cell, cell);
+                        object value = range.get_Value(misValue);
+                        cells[i] = value == null ? "" : value.ToString();
+                        if (cells[i].Length > 0) empty = false;
+                        ReleaseCom(range);
+                    }
+                    if (empty) break;
+                    useRow(cells);
+                }
+                ReleaseCom(worksheet);
+                ReleaseCom(ws);
+                wb.Close(misValue, misValue, misValue);
+            }
+            catch (System.Exception e)
+            {
+                Log.W("Reading {0}: {1}", file, e.Message);
+            }
+            ReleaseCom(wb);
+            ReleaseCom(wbs);
+            app.Quit();
+            ReleaseCom(app);
+        }
+
+        static void ReleaseCom(object o)
+        {
+            if (o != null && System.Runtime.InteropServices.Marshal.IsComObject(o))
+                System.Runtime.InteropServices.Marshal.FinalReleaseComObject(o);
+        }
     }
 }

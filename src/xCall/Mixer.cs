@@ -1,7 +1,7 @@
 using System;
 using System.Windows;
 using System.Runtime.InteropServices;
-using WaveLib.AudioMixer;
+using Welsanex;
 using CoreAudioApi;
 
 namespace xCall
@@ -16,7 +16,6 @@ namespace xCall
         private static MMDevice _device;
         private static bool _wasMuted;
         private static bool _isMuted = false;
-        private static Mixers _mixers = null;
 
         static Mixer()
         {
@@ -29,11 +28,6 @@ namespace xCall
             {
                 MMDeviceEnumerator DevEnum = new MMDeviceEnumerator();
                 _device = DevEnum.GetDefaultAudioEndpoint(EDataFlow.eRender, ERole.eMultimedia);
-            }
-            else
-            {
-                if(_mixers == null)
-                    _mixers = new Mixers();
             }
         }
 
@@ -58,9 +52,7 @@ namespace xCall
             }
             else
             {
-                MixerLines l = _mixers.Playback.UserLines;
-                MixerLine m = l[0];
-                return m.Mute;
+                return LegacyAudioHelper.IsMuted();
             }
         }
 
@@ -82,9 +74,7 @@ namespace xCall
             }
             else
             {
-                MixerLines l = _mixers.Playback.UserLines;
-                MixerLine m = l[0];
-                m.Mute = true;
+                LegacyAudioHelper.Mute(true);
             }
 
         }
@@ -106,9 +96,7 @@ namespace xCall
             }
             else
             {
-                MixerLines l = _mixers.Playback.UserLines;
-                MixerLine m = l[0];
-                m.Mute = false;
+                LegacyAudioHelper.Mute(false);
             }
         }
     }

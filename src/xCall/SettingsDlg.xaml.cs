@@ -55,8 +55,7 @@ namespace xCall
     {
       InitializeComponent();
       string name;
-      // Fills 26 letters, then F1 to F12, so the bound Hotkey index 0–25 means A–Z and 26–37 means
-      // F1–F12. Changing this order changes the meaning of saved indices.
+      // Fills A to Z, then F1 to F12; the bound Hotkey is the chosen key name ("X", "F1").
       for ( int i = "A".ToCharArray()[ 0 ]; i <= "Z".ToCharArray()[ 0 ]; i++ )
       {
         name = Char.ConvertFromUtf32( i );

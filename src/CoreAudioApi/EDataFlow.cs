@@ -1,0 +1,9 @@
+namespace CoreAudioApi
+{
+	public enum EDataFlow
+	{
+		eRender = 0,
+		eCapture = 1,
+		eAll = 2
+	}
+}

@@ -1,0 +1,14 @@
+using CoreAudioApi.Interfaces;
+
+namespace CoreAudioApi
+{
+	public class SessionCollection
+	{
+		private IAudioSessionEnumerator _AudioSessionEnumerator;
+
+		internal SessionCollection(IAudioSessionEnumerator realEnumerator)
+		{
+			_AudioSessionEnumerator = realEnumerator;
+		}
+	}
+}
