@@ -212,36 +212,28 @@ namespace xCall
             object misValue = System.Reflection.Missing.Value;
             var app = new Microsoft.Office.Interop.Excel.ApplicationClass();
             var wbs = app.Workbooks;
-            Workbook wb = null;
-            try
+            Workbook wb = wbs.Open(file, misValue, misValue, misValue, misValue, misValue, misValue, misValue, misValue, misValue, misValue, misValue, misValue, misValue, misValue);
+            var ws = wb.Worksheets;
+            var worksheet = (Microsoft.Office.Interop.Excel.Worksheet)ws.get_Item(1);
+            for (int row = firstRow; ; row++)
             {
-                wb = wbs.Open(file, misValue, misValue, misValue, misValue, misValue, misValue, misValue, misValue, misValue, misValue, misValue, misValue, misValue, misValue);
-                var ws = wb.Worksheets;
-                var worksheet = (Microsoft.Office.Interop.Excel.Worksheet)ws.get_Item(1);
-                for (int row = firstRow; ; row++)
+                string[] cells = new string[columns];
+                bool empty = true;
+                for (int i = 0; i < columns; i++)
                 {
-                    string[] cells = new string[columns];
-                    bool empty = true;
-                    for (int i = 0; i < columns; i++)
-                    {
-                        string cell = (char)('A' + i) + row.ToString();
-                        Microsoft.Office.Interop.Excel.Range range = worksheet.get_Range(cell, cell);
-                        object value = range.get_Value(misValue);
-                        cells[i] = value == null ? "" : value.ToString();
-                        if (cells[i].Length > 0) empty = false;
-                        ReleaseCom(range);
-                    }
-                    if (empty) break;
-                    useRow(cells);
+                    string cell = (char)('A' + i) + row.ToString();
+                    Microsoft.Office.Interop.Excel.Range range = worksheet.get_Range(cell, cell);
+                    object value = range.get_Value(misValue);
+                    cells[i] = value == null ? "" : value.ToString();
+                    if (cells[i].Length > 0) empty = false;
+                    ReleaseCom(range);
                 }
-                ReleaseCom(worksheet);
-                ReleaseCom(ws);
-                wb.Close(misValue, misValue, misValue);
+                if (empty) break;
+                useRow(cells);
             }
-            catch (System.Exception e)
-            {
-                Log.W("Reading {0}: {1}", file, e.Message);
-            }
+            ReleaseCom(worksheet);
+            ReleaseCom(ws);
+            wb.Close(misValue, misValue, misValue);
             ReleaseCom(wb);
             ReleaseCom(wbs);
             app.Quit();
