@@ -171,24 +171,39 @@ namespace Microsoft.Office.Interop.Outlook
 			else
 				ItemAdd?.Invoke(item);
 		}
-
-		internal void Deleted(object item, string id)
-		{
-			_list.Remove(item);
-			_session.ItemsByID.Remove(id);
-			ItemRemove?.Invoke();
-		}
 	}
 
-	public class ContactItem
+	// What contacts and appointments share: their folder, id, and Save (the first raises ItemAdd,
+	// later ones ItemChange).
+	public abstract class Item
 	{
 		readonly MAPIFolder _folder;
 		bool _saved;
 
-		internal ContactItem(MAPIFolder folder, string entryID)
+		internal Item(MAPIFolder folder, string entryID)
 		{
 			_folder = folder;
 			EntryID = entryID;
+		}
+
+		public string EntryID { get; }
+
+		public object Parent
+		{
+			get { return _folder; }
+		}
+
+		public void Save()
+		{
+			_folder.Items.Saved(this, _saved);
+			_saved = true;
+		}
+	}
+
+	public class ContactItem : Item
+	{
+		internal ContactItem(MAPIFolder folder, string entryID) : base(folder, entryID)
+		{
 		}
 
 		public string FirstName { get; set; } = "";
@@ -202,38 +217,16 @@ namespace Microsoft.Office.Interop.Outlook
 		public string BusinessAddressCity { get; set; } = "";
 		public string BusinessAddressStreet { get; set; } = "";
 		public string BusinessAddressPostalCode { get; set; } = "";
-		public string EntryID { get; }
-
-		public object Parent
-		{
-			get { return _folder; }
-		}
 
 		public void Display(object Modal)
 		{
 		}
-
-		public void Save()
-		{
-			_folder.Items.Saved(this, _saved);
-			_saved = true;
-		}
-
-		public void Delete()
-		{
-			_folder.Items.Deleted(this, EntryID);
-		}
 	}
 
-	public class AppointmentItem
+	public class AppointmentItem : Item
 	{
-		readonly MAPIFolder _folder;
-		bool _saved;
-
-		internal AppointmentItem(MAPIFolder folder, string entryID)
+		internal AppointmentItem(MAPIFolder folder, string entryID) : base(folder, entryID)
 		{
-			_folder = folder;
-			EntryID = entryID;
 		}
 
 		public string Subject { get; set; } = "";
@@ -241,23 +234,6 @@ namespace Microsoft.Office.Interop.Outlook
 		public DateTime End { get; set; }
 		public OlBusyStatus BusyStatus { get; set; } = OlBusyStatus.olBusy;
 		public OlSensitivity Sensitivity { get; set; }
-		public string EntryID { get; }
-
-		public object Parent
-		{
-			get { return _folder; }
-		}
-
-		public void Save()
-		{
-			_folder.Items.Saved(this, _saved);
-			_saved = true;
-		}
-
-		public void Delete()
-		{
-			_folder.Items.Deleted(this, EntryID);
-		}
 	}
 
 	// Resolves no one: there is no address book here.

@@ -205,7 +205,7 @@ namespace xCallServer
 			// Taking a waiting call holds the current one.
 			End m = e.Line == null ? null : e.Line.Slot("main");
 			if (e.Slot == "enq" && m != null && m.State == "CONNECTED")
-				Hold(m, "ONHOLD");
+				SetState(m, "ONHOLD");
 			foreach (End x in c.Ends)
 			{
 				x.State = "CONNECTED";
@@ -256,7 +256,7 @@ namespace xCallServer
 				q.Slot = "main";
 		}
 
-		static void Hold(End e, string state)
+		static void SetState(End e, string state)
 		{
 			e.State = state;
 			foreach (End x in e.Call.Ends)
@@ -277,7 +277,7 @@ namespace xCallServer
 			if (m == null || l.Slot("enq") != null || (m.State != "CONNECTED" && m.State != "ONHOLD"))
 				return;
 			if (m.State == "CONNECTED")
-				Hold(m, "ONHOLD");
+				SetState(m, "ONHOLD");
 			MakeCall(l, number, "enq", true, conf);
 		}
 
@@ -327,13 +327,13 @@ namespace xCallServer
 				return;
 			if (m.State == "ONHOLD" && q.State == "CONNECTED")
 			{
-				Hold(q, "ONHOLD");
-				Hold(m, "CONNECTED");
+				SetState(q, "ONHOLD");
+				SetState(m, "CONNECTED");
 			}
 			else if (m.State == "CONNECTED" && q.State == "ONHOLD")
 			{
-				Hold(m, "ONHOLD");
-				Hold(q, "CONNECTED");
+				SetState(m, "ONHOLD");
+				SetState(q, "CONNECTED");
 			}
 		}
 
@@ -416,11 +416,11 @@ namespace xCallServer
 				break;
 			case "Hold":
 				if (e.State == "CONNECTED")
-					Hold(e, "ONHOLD");
+					SetState(e, "ONHOLD");
 				break;
 			case "UnHold":
 				if (e.State == "ONHOLD")
-					Hold(e, "CONNECTED");
+					SetState(e, "CONNECTED");
 				break;
 			case "Park":
 				string slot = Enumerable.Range(0, 5).Select(i => "queue" + i).FirstOrDefault(s => l.Slot(s) == null);
@@ -430,7 +430,7 @@ namespace xCallServer
 				e.Slot = slot;
 				if (q != null)
 					q.Slot = "main";
-				Hold(e, "PARKED");
+				SetState(e, "PARKED");
 				break;
 			case "CompleteCall":
 				if (x.GetAttribute("mode") == "2" && e.State == "BUSY" && e.Target != null)
