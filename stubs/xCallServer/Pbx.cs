@@ -12,7 +12,7 @@ namespace xCallServer
 	{
 		public int Id;
 		public string Login, Address, Absence = "", Twin = "", AgentState = "LoggedOut", AgentID = "";
-		public bool Agent;
+		public bool Agent, Aastra;		// Aastra: an Aastra phone at 127.0.0.1 (its display: Program.Display)
 		public List<Line> Callbacks = new List<Line>();	// lines waiting for this one to be free (CCBS)
 		public List<End> Missed = new List<End>();			// unanswered while no client was connected
 
@@ -490,8 +490,8 @@ namespace xCallServer
 			w.WriteStartElement("line");
 			Program.Attrs(w, "id", l.Id.ToString("x"), "main", B(cl.Line == l), "name", l.Login, "address", l.Address,
 				"user", l.Online ? l.Login : "", "defaultUser", l.Login, "absence", l.Absence, "twin", l.Twin,
-				"agent", B(l.Agent), "agentState", l.AgentState, "agentID", l.AgentID, "pbx", "Others",
-				"phoneIP", "", "accessCode", "0", "state", TermState(l));
+				"agent", B(l.Agent), "agentState", l.AgentState, "agentID", l.AgentID, "pbx", l.Aastra ? "Aastra" : "Others",
+				"phoneIP", l.Aastra ? "127.0.0.1" : "", "accessCode", "0", "state", TermState(l));
 			foreach (End e in l.Ends)
 			{
 				bool ccbs = e.State == "BUSY" && e.Target != null;

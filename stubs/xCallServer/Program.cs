@@ -10,6 +10,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Web;
 using System.Xml;
@@ -45,7 +46,7 @@ namespace xCallServer
 
 	static class Program
 	{
-		const string Help = "Befehle: ring <Nebenstelle> <Nummer> [Name] | chat <Text> | quit";
+		const string Help = "Befehle: ring <Nebenstelle> <Nummer> [Name] | agent <Nebenstelle> | twin <Nebenstelle> <Nummer> | aastra <Nebenstelle> | chat <Text> | quit";
 		static readonly string[] Fields = { "Name", "Firstname", "Street", "StrNbr", "Zip", "City", "Number" };
 		public static readonly object Lock = new object();
 		public static List<Client> Clients = new List<Client>();
@@ -62,6 +63,19 @@ namespace xCallServer
 				.Skip(1).Where(s => s.Trim() != "").Select(s => s.Split(';')).ToList();
 			TcpListener listener = new TcpListener(IPAddress.Loopback, port);
 			listener.Start();
+			UdpClient udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, port));
+			new Thread(() => Discovery(udp)) { IsBackground = true }.Start();
+			// A plain device stand-in: the display of an Aastra phone, which xCall posts the caller to.
+			TcpListener display = new TcpListener(IPAddress.Loopback, 80);
+			try
+			{
+				display.Start();
+				new Thread(() => Display(display)) { IsBackground = true }.Start();
+			}
+			catch (SocketException e)
+			{
+				Console.WriteLine("Aastra-Anzeige: Port 80 nicht offen ({0}), weiter ohne", e.Message);
+			}
 			Console.WriteLine("xCall-Server (Stellvertreter) auf 127.0.0.1:{0}. {1}", port, Help);
 			new Thread(() =>
 			{
@@ -95,8 +109,63 @@ namespace xCallServer
 			}
 			else if (p.Length >= 2 && p[0] == "chat")
 				Shout("Zentrale", s.Substring(5).Trim());
+			else if (p.Length >= 2 && (p[0] == "agent" || p[0] == "aastra" || (p[0] == "twin" && p.Length >= 3)))
+			{
+				Line l = Pbx.Find(p[1]);
+				if (l == null)
+					Console.WriteLine("Keine Nebenstelle {0}", p[1]);
+				else if (p[0] == "agent")
+					l.Agent = true;
+				else if (p[0] == "aastra")
+					l.Aastra = true;
+				else
+					l.Twin = p[2];
+				Pbx.Changed(l);
+			}
 			else if (s != "")
 				Console.WriteLine(Help);
+		}
+
+		// Answers xCall's discovery probe "ABC" (AutoDiscoveryClient) with the server's address.
+		static void Discovery(UdpClient udp)
+		{
+			while (true)
+				try
+				{
+					IPEndPoint from = null;
+					if (Encoding.ASCII.GetString(udp.Receive(ref from)) != "ABC")
+						continue;
+					udp.Send(Encoding.ASCII.GetBytes("ACK 127.0.0.1"), 13, from);
+					Console.WriteLine("Suche von {0}: ACK 127.0.0.1", from);
+				}
+				catch (SocketException)		// on Windows, a reply that found nobody fails the next Receive
+				{
+				}
+		}
+
+		// Prints Title and Text of each POST (App.SetAastraDisplay: headers, then a body of
+		// Content-Length characters "xml=<AastraIPPhoneTextScreen ...>").
+		static void Display(TcpListener listener)
+		{
+			while (true)
+				using (TcpClient t = listener.AcceptTcpClient())
+					try
+					{
+						t.ReceiveTimeout = 5000;
+						StreamReader r = new StreamReader(t.GetStream(), Encoding.Latin1);
+						string h;
+						int n = 0;
+						while ((h = r.ReadLine()) != null && h != "")
+							if (h.StartsWith("Content-Length:", StringComparison.OrdinalIgnoreCase))
+								n = int.Parse(h.Substring(15));
+						char[] b = new char[n];
+						Match m = Regex.Match(new string(b, 0, r.ReadBlock(b, 0, n)), "<Title>(.*?)</Title>.*<Text>(.*?)</Text>", RegexOptions.Singleline);
+						Console.WriteLine("Aastra-Anzeige: {0}: {1}", m.Groups[1].Value, m.Groups[2].Value);
+					}
+					catch (Exception e)
+					{
+						Console.WriteLine("Aastra-Anzeige: {0}", e.Message);
+					}
 		}
 
 		static void Serve(Client c)
