@@ -543,6 +543,9 @@ namespace xCall
 			System.Windows.Forms.MenuItem itemSettings	= new System.Windows.Forms.MenuItem(Strings.Settings);
 			itemSettings.Click		+= new EventHandler(this.menu_Settings);
 
+			System.Windows.Forms.MenuItem itemAbout	= new System.Windows.Forms.MenuItem(Strings.About);
+			itemAbout.Click			+= new EventHandler(this.menu_About);
+
 			System.Windows.Forms.MenuItem itemBI			= new System.Windows.Forms.MenuItem(Strings.BusyIndicator);
 			itemBI.Checked			= SettingsDlg.S.BIVisible;
 			itemBI.Click			+= new EventHandler(this.menu_BusyIndicator);
@@ -588,6 +591,7 @@ namespace xCall
 			}
 			menu.MenuItems.Add("-");
 			menu.MenuItems.Add(itemSettings);
+			menu.MenuItems.Add(itemAbout);
 			menu.MenuItems.Add(itemQuit);
 
 		}
@@ -1969,9 +1973,9 @@ namespace xCall
 				d.timeEnd.Text			= endTime.ToShortDateString() + " " + endTime.ToShortTimeString();
 				if (d.ShowDialog() == true)
 				{
-					// The subject is URL-path-encoded so quotes and spaces cannot break the XML
-					// attribute.
-					string absence			= string.Format("<X-call><absence {0} start=\"{1}\" end=\"{2}\" subj=\"{3}\" /></X-call>", attr, d.timeStart.Text, d.timeEnd.Text, HttpUtility.UrlPathEncode(d.Subject.Text));
+					// The subject is URI-escaped so quotes, ampersands, angle brackets and spaces
+					// cannot break the XML attribute.
+					string absence			= string.Format("<X-call><absence {0} start=\"{1}\" end=\"{2}\" subj=\"{3}\" /></X-call>", attr, d.timeStart.Text, d.timeEnd.Text, Uri.EscapeDataString(d.Subject.Text));
 					Link.Send(absence);
 				}
 			}

@@ -98,7 +98,7 @@ namespace xCall
 		public string FriendlyCallerID()
 		{
 			string name = Contact.FullName;
-			return string.IsNullOrEmpty(name) ? MainNumber : name;
+			return !string.IsNullOrEmpty(name) ? name : string.IsNullOrEmpty(MainNumber) ? "<UNBEKANNT>" : MainNumber;
 		}
 
 		/// <summary>

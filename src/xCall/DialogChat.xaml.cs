@@ -278,6 +278,7 @@ namespace xCall {
  		   {
 				dlg.Text = dlg.Text  + Strings.ChatClosed  + "\r\n";
 				dlg.ScrollToEnd();
+				return;
  		   }
  		   
  		  }

@@ -205,10 +205,15 @@ namespace xCall
 
         /// <summary>
         /// Hands the first sheet's rows from firstRow down, as the texts of the first columns
-        /// (A...), to useRow until a row is empty.
+        /// (A...), to useRow until a row is empty. A file that does not exist is skipped.
         /// </summary>
         static void ReadRows(string file, int firstRow, int columns, System.Action<string[]> useRow)
         {
+            if (!System.IO.File.Exists(file))
+            {
+                Log.W("Excel file {0} not found", file);
+                return;
+            }
             object misValue = System.Reflection.Missing.Value;
             var app = new Microsoft.Office.Interop.Excel.ApplicationClass();
             var wbs = app.Workbooks;

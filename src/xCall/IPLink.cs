@@ -172,9 +172,9 @@ namespace xCall
                 SocketError err;
                 nBytes = _socket.EndReceive(asyn, out err);
 
-                // A receive error reports null to the observer, which marks the disconnect, and
-                // receiving stops.
-                if (err != SocketError.Success)
+                // A receive error, or 0 bytes when the server closed the connection, reports null
+                // to the observer, which marks the disconnect, and receiving stops.
+                if (err != SocketError.Success || nBytes == 0)
                 {
                     if (_observer != null)
                         _observer.OnData(null);

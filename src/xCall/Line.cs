@@ -38,7 +38,8 @@
 //     AddCommand (number: digits or a macro sent as they are) DoFollow
 //     SetAgentState (state: an AgentStateEnum name, agentID)
 //   <X-call><absence user="anna" start="..." end="..." subj="..." /></X-call>  (or defaultUser=,
-//     line=; present="true" clears; subj URL-path-encoded; Outlook sends id= and no user)
+//     line=; present="true" clears; subj URI-escaped, from Outlook URL-path-encoded; Outlook
+//     sends id= and no user)
 //   <X-call><chat receiver="anna" text="..." /></X-call>  (no receiver: a shout to everyone)
 //   <X-call><TwixRequest Number="" Name="" Firstname="" Street="" StrNbr="" City="" Zip=""
 //           RequestID="" /></X-call>  (fields URL-encoded in Latin-1)

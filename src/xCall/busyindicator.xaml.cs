@@ -427,9 +427,9 @@ namespace xCall
                 cm.Items.Add(miAbsence);
 
             }
-            // Index 0 is the first ordinary group, taken here to be favourites. Only there can a
-            // line be removed through the menu.
-            if (Tabs.SelectedIndex == 0) // Fav
+            // Index 0 is the first ordinary group, taken here to be favourites, as is no selected
+            // tab (-1, the collapsed tab strip). Only there can a line be removed through the menu.
+            if (Tabs.SelectedIndex <= 0) // Fav
             {
                 MenuItem miRemove = new MenuItem();
                 miRemove.Click += new RoutedEventHandler(RemoveItem);
@@ -480,14 +480,14 @@ namespace xCall
         }
 
         /// <summary>
-        /// A removed line is added to the last group in _groups, which is the pool or plus group
-        /// depending on list order. It is then dropped from the given group. The existence check
-        /// keeps the target free of duplicates.
+        /// A removed line is added to the pool group, so the favourites no longer list it. It is
+        /// then dropped from the given group. The existence check keeps the pool free of
+        /// duplicates.
         /// </summary>
         private void RemoveLine(Line line, int groupIdx)
         {
-            if (!_groups[_groups.Count - 1].Members.Contains(line.DisplayName))
-                _groups[_groups.Count - 1].Members.Add(line.DisplayName);
+            if (!_poolGroup.Members.Contains(line.DisplayName))
+                _poolGroup.Members.Add(line.DisplayName);
             _groups[groupIdx].Members.Remove(line.DisplayName);
             Refresh();
         }

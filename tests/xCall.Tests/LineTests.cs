@@ -63,10 +63,11 @@ namespace xCall.Tests
 			Assert.True(line.MainCall.WasConnected);
 			Assert.Equal("0791234567", line.MainCall.MainNumber);
 
-			// the next call in the slot starts afresh
-			line = LineCollection.ReadXML(Update("2c", "Offering", "<call slot=\"main\" id=\"8\" state=\"OFFERING\" inbound=\"true\" number=\"201\" />"));
+			// the next call in the slot starts afresh; this one withholds its number
+			line = LineCollection.ReadXML(Update("2c", "Offering", "<call slot=\"main\" id=\"8\" state=\"OFFERING\" inbound=\"true\" number=\"\" />"));
 			Assert.False(line.MainCall.WasConnected);
 			Assert.True(line.MainCall.IsInbound);
+			Assert.Equal("<UNBEKANNT>", line.MainCall.FriendlyCallerID());
 		}
 	}
 }
