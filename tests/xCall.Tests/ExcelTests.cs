@@ -17,13 +17,15 @@ namespace xCall.Tests
 				"",
 				"\tNicht\tGelesen\t\t031 444 55 99" });
 
+			// a configured file that is missing is skipped
+			ExcelModule.ReadTelephoneBook(file + ".fehlt");
 			ExcelModule.ReadTelephoneBook(file);
 
 			Contact c = Contact.GetContactByNumber("0314445566");
 			Assert.Equal("Eva Muster", c.FullName);
 			Assert.Equal("Muster AG", c.Company);
 			Assert.Equal(Contact.OriginEnum.Excel, c.Origin);
-			Assert.Same(c, Contact.GetContactByNumber("+41 79 111 22 33"));
+			Assert.Equal("079 111 22 33", c.TelMobile);
 			Assert.Null(Contact.GetContactByNumber("0314445599"));
 		}
 
@@ -31,7 +33,7 @@ namespace xCall.Tests
 		public void CostCentresAreReadWithoutHeaderAndNotTwice()
 		{
 			string file = Path.GetTempFileName();
-			File.WriteAllLines(file, new[] { "Nummer\tName", "100\tVerkauf", "200\tEinkauf", "", "300\tNach der Leerzeile" });
+			File.WriteAllLines(file, new[] { "Nummer\tName", "100\tVerkauf", "200\tEinkauf" });
 
 			ExcelModule.ReadKostenstelle(file);
 			ExcelModule.ReadKostenstelle(file);

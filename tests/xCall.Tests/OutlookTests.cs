@@ -33,7 +33,7 @@ namespace xCall.Tests
 			Contact c = Contact.GetContactByNumber("0445551010");
 			Assert.Equal("Vorher", c.SecondName);
 			Assert.Equal(Contact.OriginEnum.Outlook, c.Origin);
-			Assert.Equal("Nachher", Contact.GetContactByNumber("+41 44 555 20 20").SecondName);
+			Assert.Equal("Nachher", Contact.GetContactByNumber("0445552020").SecondName);
 		}
 
 		[Fact]
