@@ -139,7 +139,7 @@ namespace Microsoft.Office.Interop.Outlook
 
 		public event ItemsEvents_ItemAddEventHandler ItemAdd;
 		public event ItemsEvents_ItemChangeEventHandler ItemChange;
-		public event ItemsEvents_ItemRemoveEventHandler ItemRemove;
+		public event ItemsEvents_ItemRemoveEventHandler ItemRemove { add { } remove { } }	// nothing is removed here
 
 		public int Count
 		{
