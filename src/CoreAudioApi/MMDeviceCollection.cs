@@ -26,8 +26,8 @@ namespace CoreAudioApi
 			get
 			{
 				IMMDevice result;
-				// The HRESULT is not checked here.
-				_MMDeviceCollection.Item((uint)index, out result);
+				// A failed HRESULT throws, as in Count.
+				Marshal.ThrowExceptionForHR(_MMDeviceCollection.Item((uint)index, out result));
 				return new MMDevice(result);
 			}
 		}

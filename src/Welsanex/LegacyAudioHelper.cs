@@ -29,7 +29,7 @@ namespace Welsanex
       if (mixerGetLineInfoA( mixer, ref mixerLine, MIXER_GETLINEINFOF_COMPONENTTYPE) != MMSYSERR_NOERROR) { mixerClose(mixer); return; }
 
       //MIXERCONTROL.cbStruct
-      int sizeMixerControl = 152;
+      int sizeMixerControl = 148;
 
       MIXERCONTROL mixerControl = default(MIXERCONTROL);
       MIXERLINECONTROLS MixerLineControls = default(MIXERLINECONTROLS);
@@ -46,7 +46,7 @@ namespace Welsanex
       MixerLineControls.cbmxctrl = sizeMixerControl;
       mixerControl.cbStruct = sizeMixerControl;
 
-      if (mixerGetLineControlsA(mixer, ref MixerLineControls, MIXER_GETLINECONTROLSF_ONEBYTYPE) != MMSYSERR_NOERROR) { mixerClose(mixer); return; }
+      if (mixerGetLineControlsA(mixer, ref MixerLineControls, MIXER_GETLINECONTROLSF_ONEBYTYPE) != MMSYSERR_NOERROR) { Marshal.FreeCoTaskMem(MixerLineControls.pamxctrl); mixerClose(mixer); return; }
       // Copies the control the driver filled in. Only dwControlID is used afterwards.
       mixerControl = (MIXERCONTROL) Marshal.PtrToStructure(MixerLineControls.pamxctrl, typeof(MIXERCONTROL));
 
@@ -104,7 +104,7 @@ namespace Welsanex
       MixerLineControls.cbmxctrl = sizeMixerControl;
       mixerControl.cbStruct = sizeMixerControl;
 
-      if (mixerGetLineControlsA(0, ref MixerLineControls, MIXER_GETLINECONTROLSF_ONEBYTYPE) != MMSYSERR_NOERROR) { mixerClose(mixer); return false; }
+      if (mixerGetLineControlsA(0, ref MixerLineControls, MIXER_GETLINECONTROLSF_ONEBYTYPE) != MMSYSERR_NOERROR) { Marshal.FreeCoTaskMem(MixerLineControls.pamxctrl); mixerClose(mixer); return false; }
       mixerControl = (MIXERCONTROL) Marshal.PtrToStructure(MixerLineControls.pamxctrl, typeof(MIXERCONTROL));
 
       MIXERCONTROLDETAILS mixerControlDetails = default(MIXERCONTROLDETAILS);
