@@ -665,6 +665,7 @@ namespace xCall
 				_link.Close();
 				if (MainLine != null)
 					MainLine.State							= Line.TermStateEnum.Uninitialised;
+				_reconnectTimer.Tick						-= new EventHandler(ReconnectTimer);
 				_reconnectTimer.Tick						+= new EventHandler(ReconnectTimer);
 				_reconnectTimer.Interval					= new TimeSpan(0, 0, 0, 30);
 				if (mainDlg != null)
@@ -1318,6 +1319,7 @@ namespace xCall
 				_notifyIcon.BalloonTipText	= mainDlg.Title;
 				_notifyIcon.ShowBalloonTip(6000, "", aCall.FriendlyCallerID(), ToolTipIcon.None);
 				_notifyIcon.Tag				= aCall;
+				_notifyIcon.BalloonTipClicked -= new System.EventHandler(BalloonTipClicked);
 				_notifyIcon.BalloonTipClicked += new System.EventHandler(BalloonTipClicked);
 			}
 			if (	SettingsDlg.S.StarterAvailable
@@ -1327,9 +1329,9 @@ namespace xCall
 				&&	aCall.MainNumber.Length > SettingsDlg.S.MaxLenInt
 				)
 			{
-				if (SettingsDlg.S.StarterIfKnown) StartStarter(aCall);
-				// Contact is dereferenced here. For the ringing case it must not be null.
-				if (!SettingsDlg.S.StarterIfKnown && !aCall.Contact.IsStored) StartStarter(aCall);
+				// Call.Contact is never null; a known caller is one with a stored contact.
+				if (SettingsDlg.S.StarterIfKnown && aCall.Contact.IsStored) StartStarter(aCall);
+				if (!SettingsDlg.S.StarterIfKnown) StartStarter(aCall);
 			}
 			if (	SettingsDlg.S.OutlookAvailable
 				&&	SettingsDlg.S.OutlookShowContact == 1
@@ -1371,7 +1373,7 @@ namespace xCall
 				&& !string.IsNullOrEmpty(aCall.MainNumber)
 				&& aCall.MainNumber.Length > SettingsDlg.S.MaxLenInt)
 			{
-				if (SettingsDlg.S.StarterIfKnown && aCall.Contact!=null) StartStarter(aCall);
+				if (SettingsDlg.S.StarterIfKnown && aCall.Contact.IsStored) StartStarter(aCall);
 				if (!SettingsDlg.S.StarterIfKnown) StartStarter(aCall);
 			}
 		}
@@ -1388,7 +1390,7 @@ namespace xCall
 			{
 				Thread.Sleep(1000);
 			}
-			if (timeout == 100)
+			if (timeout > 100)
 				return;
 
 			XmlNode n				= (XmlNode)o;
@@ -1566,7 +1568,10 @@ namespace xCall
 				using (StreamReader sr = new StreamReader(fileName, System.Text.Encoding.Default))
 				{
 					string number		= sr.ReadLine();
+					// Closed before waiting for the line, so another instance can write the file.
+					sr.Close();
 					Log.W("Reading from dialthis.txt {0}", number);
+					// Waits up to 10 seconds for the line to become idle.
 					for (int i=0; i<10; ++i)
 					{
 						if (MainLine != null && MainLine.State == Line.TermStateEnum.Idle)
@@ -1574,6 +1579,7 @@ namespace xCall
 							MakeCall(number);
 							break;
 						}
+						Thread.Sleep(1000);
 					}
 				}
 				// The file is deleted after reading, so the next write raises a fresh change
@@ -2098,7 +2104,8 @@ namespace xCall
 			}
 			bool forUrl					= SettingsDlg.S.StarterUseBrowser;
 			// Placeholders are replaced by plain text substitution, so any occurrence of a token
-			// inside the template is replaced.
+			// inside the template is replaced. STREETNUMBER goes first, as it holds NUMBER and STREET.
+			param						= param.Replace("STREETNUMBER",	StarterValue(aCall.Contact.StreetNbr, forUrl));
 			param						= param.Replace("ADDRESS",		StarterValue(MainLine.Address, forUrl));
 			param						= param.Replace("NUMBER",		StarterValue(number, forUrl));
 			param						= param.Replace("CANONICAL",	StarterValue(aCall.MainNumber, forUrl));
@@ -2112,7 +2119,6 @@ namespace xCall
 				param					= param.Replace("FIRSTNAME",	StarterValue(aCall.Contact.FirstName, forUrl));
 				param					= param.Replace("LASTNAME",		StarterValue(aCall.Contact.SecondName, forUrl));
 				param					= param.Replace("STREET",		StarterValue(aCall.Contact.Street, forUrl));
-				param					= param.Replace("STREETNUMBER",	StarterValue(aCall.Contact.StreetNbr, forUrl));
 				param					= param.Replace("IDENTITY",		StarterValue(aCall.Contact.EntryID, forUrl));
 			}
 			if (SettingsDlg.S.StarterUseBrowser)
@@ -2180,6 +2186,8 @@ namespace xCall
 			{
 				number		= entry.Number;
 				fullName	= entry.Name;
+				// a missed call loaded from the server shows when it came, not when it is shown
+				now			= entry.Time;
 			}
 			// An empty number is shown as the "unknown" placeholder.
 			if (number == string.Empty)
@@ -2189,11 +2197,11 @@ namespace xCall
 			string html;
 			if (string.IsNullOrEmpty(fullName))
 			{
-				html		= string.Format(Strings.MissedCall, number, DateTime.Now.ToString("M"), DateTime.Now.ToString("t"));
+				html		= string.Format(Strings.MissedCall, number, now.ToString("M"), now.ToString("t"));
 			}
 			else
 			{
-				html		= string.Format(Strings.NamedMissedCall, fullName, DateTime.Now.ToString("M"), DateTime.Now.ToString("t"), number, Environment.NewLine);
+				html		= string.Format(Strings.NamedMissedCall, fullName, now.ToString("M"), now.ToString("t"), number, Environment.NewLine);
 			}
 			return html;
 		}
@@ -2265,10 +2273,11 @@ namespace xCall
 				default:
 					// Custom skins are read from the skins folder relative to the working
 					// directory.
-					XmlReader reader		= XmlReader.Create("skins\\" + SkinDir + "\\resources.xaml");
-					Current.Resources		= (ResourceDictionary)XamlReader.Load(reader);
-					Current.Resources.Add("SDContext", cm);
-					reader.Close();
+					using (XmlReader reader	= XmlReader.Create("skins\\" + SkinDir + "\\resources.xaml"))
+					{
+						Current.Resources	= (ResourceDictionary)XamlReader.Load(reader);
+						Current.Resources.Add("SDContext", cm);
+					}
 					break;
 
 				}
