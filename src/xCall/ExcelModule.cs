@@ -20,79 +20,88 @@ namespace xCall
             object misValue = System.Reflection.Missing.Value;
             var app = new Microsoft.Office.Interop.Excel.ApplicationClass();
             var wbs = app.Workbooks;
-            // A workbook held open elsewhere opens read-only, and that case is retried.
-            Workbook wb = wbs.Open(SettingsDlg.S.ExcelJournal, misValue, misValue, misValue, misValue, misValue, misValue, misValue, misValue, misValue, misValue, misValue, misValue, misValue, misValue);
+            Workbook wb = null;
+            var readOnly = false;
+            try
+            {
+                // A workbook held open elsewhere opens read-only, and that case is retried.
+                wb = wbs.Open(SettingsDlg.S.ExcelJournal, misValue, misValue, misValue, misValue, misValue, misValue, misValue, misValue, misValue, misValue, misValue, misValue, misValue, misValue);
             
-            var readOnly = wb.ReadOnly;
-            if (!readOnly)
-                {
-                    var ws = wb.Worksheets;
-                    var worksheet = (Microsoft.Office.Interop.Excel.Worksheet)ws.get_Item(1);
-                    string direction = entry.Inbound ? "ankommend" : "abgehend";
-                    string answered;
-                    switch(entry.AnswerMode)
+                readOnly = wb.ReadOnly;
+                if (!readOnly)
                     {
-                        case 0: answered = "unbeantwortet";break;
-                        case 1: answered = "beantwortet";break;
-                        case 2: answered = "beantwortet im Team";break;
-                        default: answered = "na";break;
-                    }
+                        var ws = wb.Worksheets;
+                        var worksheet = (Microsoft.Office.Interop.Excel.Worksheet)ws.get_Item(1);
+                        string direction = entry.Inbound ? "ankommend" : "abgehend";
+                        string answered;
+                        switch(entry.AnswerMode)
+                        {
+                            case 0: answered = "unbeantwortet";break;
+                            case 1: answered = "beantwortet";break;
+                            case 2: answered = "beantwortet im Team";break;
+                            default: answered = "na";break;
+                        }
                     
-                //pack the strings to create handy ones
-                    string fdate, ftime, duration;
-                    var d = entry.Time;
-                    // Day 5, month 3 gives "05.03." followed by the four-digit year. Hour 9,
-                    // minute 7 gives "09:07".
-                    fdate = string.Format("{0:D2}.{1:D2}.{2:D4}", d.Day, d.Month, d.Year);
-                    ftime = string.Format("{0:D2}:{1:D2}", d.Hour, d.Minute);
-                    // Whole days are not included: a duration of 1 day 2 hours shows as
-                    // "02:00:00".
-                    duration = string.Format("{0:D2}:{1:D2}:{2:D2}", entry.Duration.Hours, entry.Duration.Minutes, entry.Duration.Seconds);
+                    //pack the strings to create handy ones
+                        string fdate, ftime, duration;
+                        var d = entry.Time;
+                        // Day 5, month 3 gives "05.03." followed by the four-digit year. Hour 9,
+                        // minute 7 gives "09:07".
+                        fdate = string.Format("{0:D2}.{1:D2}.{2:D4}", d.Day, d.Month, d.Year);
+                        ftime = string.Format("{0:D2}:{1:D2}", d.Hour, d.Minute);
+                        // Whole days are not included: a duration of 1 day 2 hours shows as
+                        // "02:00:00".
+                        duration = string.Format("{0:D2}:{1:D2}:{2:D2}", entry.Duration.Hours, entry.Duration.Minutes, entry.Duration.Seconds);
 
-                    Microsoft.Office.Interop.Excel.Range range;
-                    // Values are written into row 3 first. Inserting at row 3 afterwards pushes
-                    // them to row 4 and leaves row 3 blank, so rows 1 and 2 stay untouched.
-                    range = worksheet.get_Range("A3", "A3");
-                    range.set_Value(misValue, direction);
-                    range = worksheet.get_Range("B3", "B3");
-                    range.set_Value(misValue, answered);
-                    range = worksheet.get_Range("C3", "C3");
-                    range.set_Value(misValue, fdate);
-                    range = worksheet.get_Range("D3", "D3");
-                    range.set_Value(misValue, ftime);
-                    range = worksheet.get_Range("E3", "E3");
-                    range.set_Value(misValue, entry.Number);
-                    range = worksheet.get_Range("F3", "F3");
-                    range.set_Value(misValue, entry.Name);
-                    range = worksheet.get_Range("G3", "G3");
-                    range.set_Value(misValue, duration);
-                    range = worksheet.get_Range("H3", "H3");
-                    range.set_Value(misValue, entry.Charge);
-                    range = worksheet.get_Range("I3", "I3");
-                    range.set_Value(misValue, entry.AnsweredBy);
+                        Microsoft.Office.Interop.Excel.Range range;
+                        // Values are written into row 3 first. Inserting at row 3 afterwards pushes
+                        // them to row 4 and leaves row 3 blank, so rows 1 and 2 stay untouched.
+                        range = worksheet.get_Range("A3", "A3");
+                        range.set_Value(misValue, direction);
+                        range = worksheet.get_Range("B3", "B3");
+                        range.set_Value(misValue, answered);
+                        range = worksheet.get_Range("C3", "C3");
+                        range.set_Value(misValue, fdate);
+                        range = worksheet.get_Range("D3", "D3");
+                        range.set_Value(misValue, ftime);
+                        range = worksheet.get_Range("E3", "E3");
+                        range.set_Value(misValue, entry.Number);
+                        range = worksheet.get_Range("F3", "F3");
+                        range.set_Value(misValue, entry.Name);
+                        range = worksheet.get_Range("G3", "G3");
+                        range.set_Value(misValue, duration);
+                        range = worksheet.get_Range("H3", "H3");
+                        range.set_Value(misValue, entry.Charge);
+                        range = worksheet.get_Range("I3", "I3");
+                        range.set_Value(misValue, entry.AnsweredBy);
 
-                    // Insert works on the entire row, so every column shifts down, not only A to
-                    // M.
-                    range = worksheet.get_Range("A3", "M3");
-                    Microsoft.Office.Interop.Excel.Range entireRow = range.EntireRow;
-                    entireRow.Insert(misValue, misValue);
+                        // Insert works on the entire row, so every column shifts down, not only A to
+                        // M.
+                        range = worksheet.get_Range("A3", "M3");
+                        Microsoft.Office.Interop.Excel.Range entireRow = range.EntireRow;
+                        entireRow.Insert(misValue, misValue);
 
-                    wb.Save();
-                    res = true;
-                    // The wrappers are released before Quit so that the Excel process started here
-                    // can exit.
-                    System.Runtime.InteropServices.Marshal.FinalReleaseComObject(range);
-                    System.Runtime.InteropServices.Marshal.FinalReleaseComObject(entireRow);
-                    System.Runtime.InteropServices.Marshal.FinalReleaseComObject(worksheet);
-                    System.Runtime.InteropServices.Marshal.FinalReleaseComObject(ws);
+                        wb.Save();
+                        res = true;
+                        // The wrappers are released before Quit so that the Excel process started here
+                        // can exit.
+                        System.Runtime.InteropServices.Marshal.FinalReleaseComObject(range);
+                        System.Runtime.InteropServices.Marshal.FinalReleaseComObject(entireRow);
+                        System.Runtime.InteropServices.Marshal.FinalReleaseComObject(worksheet);
+                        System.Runtime.InteropServices.Marshal.FinalReleaseComObject(ws);
 
-                }
-            // Close and Quit run on every attempt, so each retry starts a fresh Excel instance.
-            wb.Close(misValue, misValue, misValue);
-            System.Runtime.InteropServices.Marshal.FinalReleaseComObject(wb);
-            System.Runtime.InteropServices.Marshal.FinalReleaseComObject(wbs);            
-            app.Quit();
-            System.Runtime.InteropServices.Marshal.FinalReleaseComObject(app);
+                    }
+            }
+            finally
+            {
+                // Close and Quit run on every attempt, also when Excel throws, so each retry starts a
+                // fresh Excel instance and none is left running. Unsaved changes are dropped.
+                if (wb != null) wb.Close(false, misValue, misValue);
+                ReleaseCom(wb);
+                System.Runtime.InteropServices.Marshal.FinalReleaseComObject(wbs);
+                app.Quit();
+                System.Runtime.InteropServices.Marshal.FinalReleaseComObject(app);
+            }
 
                 // Each read-only attempt waits 100 ms, including the last one, so three failed
                 // attempts add 300 ms.
@@ -115,47 +124,55 @@ namespace xCall
             object misValue = System.Reflection.Missing.Value;
             var app = new Microsoft.Office.Interop.Excel.ApplicationClass();
             var wbs = app.Workbooks;
-            Workbook wb = wbs.Open(SettingsDlg.S.ExcelPhonebook, misValue, misValue, misValue, misValue, misValue, misValue, misValue, misValue, misValue, misValue, misValue, misValue, misValue, misValue);
-            var readOnly = wb.ReadOnly;
-            if (!readOnly)
+            Workbook wb = null;
+            try
             {
-                var ws = wb.Worksheets;
-                var worksheet = (Microsoft.Office.Interop.Excel.Worksheet)ws.get_Item(1);
+                wb = wbs.Open(SettingsDlg.S.ExcelPhonebook, misValue, misValue, misValue, misValue, misValue, misValue, misValue, misValue, misValue, misValue, misValue, misValue, misValue, misValue);
+                var readOnly = wb.ReadOnly;
+                if (!readOnly)
+                {
+                    var ws = wb.Worksheets;
+                    var worksheet = (Microsoft.Office.Interop.Excel.Worksheet)ws.get_Item(1);
 
-                Microsoft.Office.Interop.Excel.Range range;
-                range = worksheet.get_Range("A3", "M3");
-                Microsoft.Office.Interop.Excel.Range entireRow;
-                entireRow = range.EntireRow;
-                entireRow.Insert(misValue, misValue);
+                    Microsoft.Office.Interop.Excel.Range range;
+                    range = worksheet.get_Range("A3", "M3");
+                    Microsoft.Office.Interop.Excel.Range entireRow;
+                    entireRow = range.EntireRow;
+                    entireRow.Insert(misValue, misValue);
 
-                range = worksheet.get_Range("B3", "B3");
-                range.set_Value(misValue, contact.FirstName);
-                range = worksheet.get_Range("C3", "C3");
-                range.set_Value(misValue, contact.SecondName);
-                range = worksheet.get_Range("D3", "D3");
-                range.set_Value(misValue, contact.Company);
-                range = worksheet.get_Range("E3", "E3");
-                range.set_Value(misValue, contact.TelHome);
-                range = worksheet.get_Range("F3", "F3");
-                range.set_Value(misValue, contact.TelMobile);
-                range = worksheet.get_Range("G3", "G3");
-                range.set_Value(misValue, contact.TelBusiness);
-                range = worksheet.get_Range("H3", "H3");
-                range.set_Value(misValue, contact.TelHome2);
-                range = worksheet.get_Range("I3", "I3");
-                range.set_Value(misValue, contact.TelBusiness2);
+                    range = worksheet.get_Range("B3", "B3");
+                    range.set_Value(misValue, contact.FirstName);
+                    range = worksheet.get_Range("C3", "C3");
+                    range.set_Value(misValue, contact.SecondName);
+                    range = worksheet.get_Range("D3", "D3");
+                    range.set_Value(misValue, contact.Company);
+                    range = worksheet.get_Range("E3", "E3");
+                    range.set_Value(misValue, contact.TelHome);
+                    range = worksheet.get_Range("F3", "F3");
+                    range.set_Value(misValue, contact.TelMobile);
+                    range = worksheet.get_Range("G3", "G3");
+                    range.set_Value(misValue, contact.TelBusiness);
+                    range = worksheet.get_Range("H3", "H3");
+                    range.set_Value(misValue, contact.TelHome2);
+                    range = worksheet.get_Range("I3", "I3");
+                    range.set_Value(misValue, contact.TelBusiness2);
 
-                System.Runtime.InteropServices.Marshal.FinalReleaseComObject(range);
-                System.Runtime.InteropServices.Marshal.FinalReleaseComObject(entireRow);
-                System.Runtime.InteropServices.Marshal.FinalReleaseComObject(worksheet);
-                System.Runtime.InteropServices.Marshal.FinalReleaseComObject(ws);
-                wb.Save();
+                    System.Runtime.InteropServices.Marshal.FinalReleaseComObject(range);
+                    System.Runtime.InteropServices.Marshal.FinalReleaseComObject(entireRow);
+                    System.Runtime.InteropServices.Marshal.FinalReleaseComObject(worksheet);
+                    System.Runtime.InteropServices.Marshal.FinalReleaseComObject(ws);
+                    wb.Save();
+                }
             }
-            wb.Close(misValue, misValue, misValue);
-            System.Runtime.InteropServices.Marshal.FinalReleaseComObject(wb);
-            System.Runtime.InteropServices.Marshal.FinalReleaseComObject(wbs);            
-            app.Quit();
-            System.Runtime.InteropServices.Marshal.FinalReleaseComObject(app);
+            finally
+            {
+                // Quit also when Excel throws, so no hidden Excel is left running with the file open.
+                if (wb != null) wb.Close(false, misValue, misValue);
+                ReleaseCom(wb);
+                System.Runtime.InteropServices.Marshal.FinalReleaseComObject(wbs);
+                app.Quit();
+                System.Runtime.InteropServices.Marshal.FinalReleaseComObject(app);
+            }
         }
 
         /// <summary>
@@ -217,32 +234,40 @@ namespace xCall
             object misValue = System.Reflection.Missing.Value;
             var app = new Microsoft.Office.Interop.Excel.ApplicationClass();
             var wbs = app.Workbooks;
-            Workbook wb = wbs.Open(file, misValue, misValue, misValue, misValue, misValue, misValue, misValue, misValue, misValue, misValue, misValue, misValue, misValue, misValue);
-            var ws = wb.Worksheets;
-            var worksheet = (Microsoft.Office.Interop.Excel.Worksheet)ws.get_Item(1);
-            for (int row = firstRow; ; row++)
+            Workbook wb = null;
+            try
             {
-                string[] cells = new string[columns];
-                bool empty = true;
-                for (int i = 0; i < columns; i++)
+                wb = wbs.Open(file, misValue, misValue, misValue, misValue, misValue, misValue, misValue, misValue, misValue, misValue, misValue, misValue, misValue, misValue);
+                var ws = wb.Worksheets;
+                var worksheet = (Microsoft.Office.Interop.Excel.Worksheet)ws.get_Item(1);
+                for (int row = firstRow; ; row++)
                 {
-                    string cell = (char)('A' + i) + row.ToString();
-                    Microsoft.Office.Interop.Excel.Range range = worksheet.get_Range(cell, cell);
-                    object value = range.get_Value(misValue);
-                    cells[i] = value == null ? "" : value.ToString();
-                    if (cells[i].Length > 0) empty = false;
-                    ReleaseCom(range);
+                    string[] cells = new string[columns];
+                    bool empty = true;
+                    for (int i = 0; i < columns; i++)
+                    {
+                        string cell = (char)('A' + i) + row.ToString();
+                        Microsoft.Office.Interop.Excel.Range range = worksheet.get_Range(cell, cell);
+                        object value = range.get_Value(misValue);
+                        cells[i] = value == null ? "" : value.ToString();
+                        if (cells[i].Length > 0) empty = false;
+                        ReleaseCom(range);
+                    }
+                    if (empty) break;
+                    useRow(cells);
                 }
-                if (empty) break;
-                useRow(cells);
+                ReleaseCom(worksheet);
+                ReleaseCom(ws);
             }
-            ReleaseCom(worksheet);
-            ReleaseCom(ws);
-            wb.Close(misValue, misValue, misValue);
-            ReleaseCom(wb);
-            ReleaseCom(wbs);
-            app.Quit();
-            ReleaseCom(app);
+            finally
+            {
+                // Quit also when Excel throws, so no hidden Excel is left running with the file open.
+                if (wb != null) wb.Close(misValue, misValue, misValue);
+                ReleaseCom(wb);
+                ReleaseCom(wbs);
+                app.Quit();
+                ReleaseCom(app);
+            }
         }
 
         static void ReleaseCom(object o)

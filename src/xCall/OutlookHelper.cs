@@ -104,12 +104,12 @@ namespace xCall
                 }
 
                 Log.W("Reading {0} Outlook contacts in {1} miliseconds", Contact.Count, Environment.TickCount - startticks);
-                (App.Current as App).DecreaseModuleCount();
             }
             catch (Exception e)
             {
                 Log.W("Exception while reading Outlook: {0}", e.Message);
             }
+            (App.Current as App).DecreaseModuleCount();
         }
 
         /// <summary>
@@ -243,13 +243,17 @@ namespace xCall
             con.StoreID = fld.StoreID;
             con.Origin = Contact.OriginEnum.Outlook;
 
-            // Both filters return before ReleaseComObject, so a skipped item's COM reference is
-            // not released here.
             if (con.FirstName == String.Empty && con.SecondName == String.Empty && con.Company == String.Empty)
+            {
+                Marshal.ReleaseComObject(ci);
                 return;     // no name, no company -> don't store
+            }
 
             if (con.TelHome == String.Empty && con.TelHome2 == String.Empty && con.TelBusiness == String.Empty && con.TelBusiness2 == String.Empty && con.TelMobile == String.Empty)
+            {
+                Marshal.ReleaseComObject(ci);
                 return;     // no phone numbers -> don't store
+            }
 
             Contact.AddContact(con, true);      
 
