@@ -15,7 +15,12 @@ namespace xCall
         public string Collection 
         {
             get => _Collection;
-            set => _Collection = value;
+            set
+            {
+                _Collection = value;
+                // Callers set Collection after the constructor, so the list is split again here.
+                list = (_Collection ?? string.Empty).Split(';');
+            }
         }
         
         public DialogCollection()
@@ -61,6 +66,8 @@ namespace xCall
             Grid.SetRow(tb2, cnt + 1);
 
             Grid.SetRow(btnAddNamedProperty, cnt + 2);
+            // The list grows by the new entry, so the next pair goes to the next row and index.
+            Array.Resize(ref list, cnt + 1);
         }
 
         private void AddRow()

@@ -63,5 +63,13 @@ namespace xCall
             Close();
         }
 
+        protected override void OnClosed(EventArgs e)
+        {
+            // However the prompt closes (Yes, No, minimise), the timer stops, so no later tick
+            // raises the follow event.
+            _timer.Stop();
+            base.OnClosed(e);
+        }
+
     }
 }

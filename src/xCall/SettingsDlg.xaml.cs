@@ -129,6 +129,11 @@ namespace xCall
           // Bindings follow the new S object only because DataContext is set again after S is
           // replaced.
           Instance.DataContext = S;
+          // Rows from an earlier Load are dropped first; the grid's own are the two labels and
+          // the add button in rows 0 and 1.
+          Instance.PropGrid.Children.RemoveRange( 3, Instance.PropGrid.Children.Count - 3 );
+          Instance.PropGrid.RowDefinitions.RemoveRange( 2, Instance.PropGrid.RowDefinitions.Count - 2 );
+          Grid.SetRow( Instance.btnAddNamedProperty, 1 );
           for ( int i = 0; i < S.NamedProperties.Count; i++ )
           {
             Instance.AddNamedProperty( i );
@@ -384,10 +389,13 @@ namespace xCall
     protected override void WindowTemplate_Closing( object sender, System.ComponentModel.CancelEventArgs e )
     {
       // The singleton is hidden and reused instead of being closed; only _forceClose lets the
-      // window really close. Pending edits are discarded the same way as in cancel.
+      // window really close. Pending edits are discarded the same way as in cancel, except when
+      // OK set DialogResult to true: btnOK_Click then hides and saves them.
       if ( !_forceClose )
       {
         e.Cancel = true;
+        if ( isModal && DialogResult == true )
+          return;
         if ( isModal )
           DialogResult = false;
         Load();

@@ -252,7 +252,8 @@ namespace xCall
         }
         void btnMinimize_MouseEnter(object sender, System.Windows.Input.MouseEventArgs e)
         {
-
+            // A skin without the hover image keeps the idle image shown.
+            if (BtnMinOff == null) return;
             BtnMinOn.Visibility = Visibility.Hidden;
             BtnMinOff.Visibility = Visibility.Visible;
         }

@@ -454,10 +454,10 @@ namespace xCall
         private void RemoveItem(Object sender, RoutedEventArgs e)
         {
             Line Calling = myList.SelectedItem as Line;
-            int groupIdx = Tabs.SelectedIndex;
-            // With no tab selected, index 0 is used, which matches FilterCallback falling back to
-            // the favourites group.
-            if (groupIdx == -1) groupIdx = 0;
+            // Tabs run ordinary groups, pool, "+", not in _groups order, so the shown group is
+            // looked up by the tab's Tag. With no tab selected, favourites is used, as in
+            // FilterCallback.
+            int groupIdx = _groups.IndexOf(Tabs.SelectedItem != null ? ((TabItem)Tabs.SelectedItem).Tag as GroupDef : _favGroup);
             RemoveLine(Calling, groupIdx);
         }
 
@@ -466,8 +466,8 @@ namespace xCall
             if (e.Key == Key.Delete)
             {
 
-                int groupIdx = Tabs.SelectedIndex;
-                if (groupIdx == -1) groupIdx = 0;
+                // The shown group, found as in RemoveItem.
+                int groupIdx = _groups.IndexOf(Tabs.SelectedItem != null ? ((TabItem)Tabs.SelectedItem).Tag as GroupDef : _favGroup);
 
                 // Each removal refreshes the view and so drops the item from SelectedItems. Index
                 // 0 is therefore read every time, and the count is captured once beforehand.
