@@ -46,10 +46,11 @@ namespace xCall
                 byte[] buf = _upd.Receive(ref endPoint);
 
                 string s = UTF8Encoding.ASCII.GetString(buf, 0, buf.Length);
-                if (s.Substring(0, 3) == "ACK")
+                if (s.StartsWith("ACK", StringComparison.Ordinal))
                 {
                     string[] split = s.Split(' ');
-                    answer = split[1];
+                    if (split.Length > 1)
+                        answer = split[1];
                 }
             }
             catch (SocketException e)

@@ -52,13 +52,14 @@ namespace xCall
 
             _socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 
-            // Only the first address returned by DNS is tried, and the socket is created for IPv4
-            // only.
+            // The socket is created for IPv4 only, so the first IPv4 address returned by DNS is
+            // tried, or the first address when there is none.
             if (ipaddr.Length > 0)
             {
                 int prt = port;
-                Log.W(String.Format("Opening IP {0} on port {1}", ipaddr[0], port));
-                IPEndPoint remoteEP = new IPEndPoint(ipaddr[0], prt);
+                IPAddress addr = Array.Find(ipaddr, a => a.AddressFamily == AddressFamily.InterNetwork) ?? ipaddr[0];
+                Log.W(String.Format("Opening IP {0} on port {1}", addr, port));
+                IPEndPoint remoteEP = new IPEndPoint(addr, prt);
                 try
                 {
                     _socket.Connect(remoteEP);
@@ -66,6 +67,7 @@ namespace xCall
                 catch (Exception e)
                 {
                     Log.W("Exception while connecting socket: {0}", e.ToString());
+                    _socket.Close();
                     _socket = null;
                     return ConnectResult.NoConnection;
                 }
@@ -190,17 +192,16 @@ namespace xCall
 
                 int pos = System.Array.IndexOf<byte>(_dataBuffer, 0, start);
                 // The search runs over the whole array, so it can find zero bytes past the
-                // received data; the bound on _bufferPos limits this to one byte beyond.
-                while (pos != -1 && pos <= _bufferPos)
+                // received data; the bound on _bufferPos ignores those.
+                while (pos != -1 && pos < _bufferPos)
                 {
                     string data = asciiEncoding.GetString(_dataBuffer, start, pos - start);
                     Log.W("> {0}", data);
                     if (_observer != null)
                         _observer.OnData(data);
 
-                    // Compares with nBytes rather than _bufferPos, so it matches the end of the
-                    // data only when nothing was kept from before this read.
-                    if (pos == nBytes - 1)
+                    // The message ends the received data, so nothing is kept.
+                    if (pos == _bufferPos - 1)
                     {
                         _bufferPos = 0;
                         break;

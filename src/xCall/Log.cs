@@ -69,8 +69,11 @@ namespace xCall
                 // file's date and reopens the next day's file.
                 if ((int)now.DayOfWeek != myToday)    // day has changed.
                 {
-                    // The previous StreamWriter is replaced without being closed.
+                    // The previous StreamWriter is closed once a new one replaces it.
+                    StreamWriter old = myStream;
                     Init(myOrigFilename);
+                    if (myStream != old)
+                        old.Close();
                 }
 
                 string t = now.ToString("HH:mm:ss.fff");

@@ -418,7 +418,7 @@ namespace xCall
             // find overriding value in settings
             foreach (NamedProperty np in this.NamedProperties)
             {
-                if (String.Compare(lowName, 0, np.Key, 0, name.Length, true) == 0)
+                if (String.Compare(lowName, np.Key, true) == 0)
                 {
                     val = np.Value;
                     return true;
@@ -465,9 +465,9 @@ namespace xCall
             string str;
             if (this.GetNamedProperty(name, out str))
             {
-                // The value must parse as a short (-32768..32767). Otherwise Parse throws instead
-                // of returning false.
-                val = short.Parse(str);
+                // The value must parse as an int. Otherwise Parse throws instead of returning
+                // false.
+                val = int.Parse(str);
                 return true;
             }
             val = 0;
