@@ -1731,7 +1731,7 @@ namespace xCall
 				OutlookHelper.LoadAsync();
 				_modulesPendingInit++;
 				Contact.ReadAsyncFromFile(SettingsDlg.S.OutlookFilename, Contact.OriginEnum.OutlookCSV);
-				GetOulookAppointments();
+				GetOutlookAppointments();
 			}
 			if (SettingsDlg.S.ExcelLicensed)
 			{
@@ -1745,7 +1745,7 @@ namespace xCall
 				Contact.ReadAsyncFromFile(SettingsDlg.S.ODBCFilename, Contact.OriginEnum.ODBC);
 			}
 		}
-		public void GetOulookAppointments()
+		public void GetOutlookAppointments()
 		{
 			// A one-shot timer: its handler stops it and sends the Outlook appointments once, 10
 			// seconds later.
