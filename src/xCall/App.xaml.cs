@@ -80,7 +80,7 @@ namespace xCall
 
 		System.Drawing.Point _lastMousePoint;
 		private string _lastMessage = null;
-		private SystemHotkey _hotkey	= null as SystemHotkey;
+		private SystemHotkey _hotkey	= null;
 		private bool _startsFirstTime	= true;
 		private DialogTwix twixDialog	= null;
 		private bool _isShuttingDown	= false;
@@ -720,13 +720,13 @@ namespace xCall
 			}
 			// Every child element of the root is handled in turn, so one message can carry lines,
 			// settings, missed calls, search results and chat together.
-			XmlNode el = doc.DocumentElement.FirstChild as XmlNode;
+			XmlNode el = doc.DocumentElement.FirstChild;
 
 			while (el != null)
 			{
 				if (string.Compare(el.Name, "line", true) == 0)
 				{
-					Line l = LineCollection.ReadXML(el as XmlNode);
+					Line l = LineCollection.ReadXML(el);
 					if (l != null)
 					{
 						// The main line replaces MainLine on every update. A non-empty Twin
@@ -845,9 +845,9 @@ namespace xCall
 				}
 				if (string.Compare(el.Name, "chat", true) == 0)
 				{
-					Chat.ReadXML(el as XmlNode);
+					Chat.ReadXML(el);
 				}
-				el = el.NextSibling as XmlNode;
+				el = el.NextSibling;
 			}
 		}
 
@@ -1701,7 +1701,7 @@ namespace xCall
 			try
 			{
 				Microsoft.Win32.Registry.SetValue(baseKey + proto, null, "URL:" + proto + " Protocol");
-				Microsoft.Win32.Registry.SetValue(baseKey + proto, "URL Protocol", "", (Microsoft.Win32.RegistryValueKind)Microsoft.Win32.RegistryValueKind.String);
+				Microsoft.Win32.Registry.SetValue(baseKey + proto, "URL Protocol", "", Microsoft.Win32.RegistryValueKind.String);
 				Microsoft.Win32.Registry.SetValue(baseKey + proto + @"\DefaultIcon", null, Environment.GetCommandLineArgs()[0]);
 				Microsoft.Win32.Registry.SetValue(baseKey + proto + @"\shell\open\command", null, Environment.GetCommandLineArgs()[0] + " %1");
 			}
@@ -2209,12 +2209,12 @@ namespace xCall
 		private void SDItem_Change(object sender, RoutedEventArgs e)
 		{
 			System.Windows.Controls.MenuItem item			= sender as System.Windows.Controls.MenuItem;
-			System.Windows.Controls.ContextMenu parent		= (item as System.Windows.Controls.MenuItem).Parent as System.Windows.Controls.ContextMenu;
+			System.Windows.Controls.ContextMenu parent		= item.Parent as System.Windows.Controls.ContextMenu;
 			System.Windows.Controls.Button b				= parent.PlacementTarget as System.Windows.Controls.Button;
 
 			String btnsdi			= b.Name;
 			// Short-dial buttons must be named "btnSD" followed by their index in S.Buttons.
-			int num					= (int)Convert.ToInt16(btnsdi.Replace("btnSD", ""));
+			int num					= Convert.ToInt16(btnsdi.Replace("btnSD", ""));
 
 			DialogShortDial d		= new DialogShortDial(num);
 			d.Topmost				= true;
@@ -2227,11 +2227,11 @@ namespace xCall
 		private void SDItem_Delete(object sender, RoutedEventArgs e)
 		{
 			System.Windows.Controls.MenuItem item			= sender as System.Windows.Controls.MenuItem;
-			System.Windows.Controls.ContextMenu parent		= (item as System.Windows.Controls.MenuItem).Parent as System.Windows.Controls.ContextMenu;
+			System.Windows.Controls.ContextMenu parent		= item.Parent as System.Windows.Controls.ContextMenu;
 			System.Windows.Controls.Button b				= parent.PlacementTarget as System.Windows.Controls.Button;
 
 			String btnsdi			= b.Name;
-			int num					= (int)Convert.ToInt16(btnsdi.Replace("btnSD", ""));
+			int num					= Convert.ToInt16(btnsdi.Replace("btnSD", ""));
 
 			b.Content				= "";
 			SettingsDlg.S.Buttons[num].Name = "";
