@@ -1023,8 +1023,7 @@ namespace xCall
 				}
 			}
 
-			Line.TermStateEnum oldState = aLine.State;
-			switch (oldState)
+			switch (aLine.State)
 			{
 			case Line.TermStateEnum.Uninitialised:
 				System.Windows.MessageBox.Show(Strings.NoTelAvail);
@@ -1276,18 +1275,17 @@ namespace xCall
 				if (!aCall.WasConnected)
 				{
 					JournalEntry entry	= new JournalEntry();
-					Call aCall2			= aCall;
-					if (aCall2.WasConnected)
+					if (aCall.WasConnected)
 						entry.AnswerMode = 1;
 					else
-						entry.AnswerMode = aCall2.IsUGCall ? 2 : 0;
-					entry.Charge		= aCall2.Charge;
-					entry.Inbound		= aCall2.IsInbound;			// AnswerMode is composed of inbound/outbound and accepted/unanswered/busy
-					if (aCall2.Contact != null)
-						entry.Name = aCall2.Contact.FullName;
-					entry.Number		= aCall2.MainNumber;
-					entry.Time			= aCall2.StartTime;
-					entry.DurationInSecs = aCall2.Age();
+						entry.AnswerMode = aCall.IsUGCall ? 2 : 0;
+					entry.Charge		= aCall.Charge;
+					entry.Inbound		= aCall.IsInbound;			// AnswerMode is composed of inbound/outbound and accepted/unanswered/busy
+					if (aCall.Contact != null)
+						entry.Name = aCall.Contact.FullName;
+					entry.Number		= aCall.MainNumber;
+					entry.Time			= aCall.StartTime;
+					entry.DurationInSecs = aCall.Age();
 					entry.AnsweredBy		= MainLine.Address;
 					SettingsDlg.S.Journal.Insert(0, entry);
 
@@ -2161,10 +2159,8 @@ namespace xCall
 
 		public string CallerInfo(JournalEntry entry)
 		{
-			string fullName, number, start, duration;
+			string fullName, number;
 			DateTime now	= System.DateTime.Now;
-			duration		= DateTime.Now.ToShortTimeString();
-			start			= DateTime.Now.ToShortTimeString();
 
 			Call aCall		= null;
 			// An active enquiry call takes precedence over the main call. Only when both are idle
@@ -2212,9 +2208,8 @@ namespace xCall
 			System.Windows.Controls.ContextMenu parent		= item.Parent as System.Windows.Controls.ContextMenu;
 			System.Windows.Controls.Button b				= parent.PlacementTarget as System.Windows.Controls.Button;
 
-			String btnsdi			= b.Name;
 			// Short-dial buttons must be named "btnSD" followed by their index in S.Buttons.
-			int num					= Convert.ToInt16(btnsdi.Replace("btnSD", ""));
+			int num					= Convert.ToInt16(b.Name.Replace("btnSD", ""));
 
 			DialogShortDial d		= new DialogShortDial(num);
 			d.Topmost				= true;
@@ -2230,8 +2225,7 @@ namespace xCall
 			System.Windows.Controls.ContextMenu parent		= item.Parent as System.Windows.Controls.ContextMenu;
 			System.Windows.Controls.Button b				= parent.PlacementTarget as System.Windows.Controls.Button;
 
-			String btnsdi			= b.Name;
-			int num					= Convert.ToInt16(btnsdi.Replace("btnSD", ""));
+			int num					= Convert.ToInt16(b.Name.Replace("btnSD", ""));
 
 			b.Content				= "";
 			SettingsDlg.S.Buttons[num].Name = "";
