@@ -1190,10 +1190,10 @@ namespace xCall
 					}
 				}
 				// Feature bit 0x800 on a connected call puts Hold on the first feature button of
-				// behaviour state 5.
+				// the connected state.
 				if ((MainLine.MainCall.Features & 0x800)==0x800)
 				{
-					Behaviour.Features[5].Feature1 = Behaviour.FeatureEnum.Hold;
+					Behaviour.Features[(int)Line.TermStateEnum.Connected].Feature1 = Behaviour.FeatureEnum.Hold;
 				}
 				mainDlg.TitleTimer.Start();
 				break;
