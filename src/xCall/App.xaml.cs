@@ -915,10 +915,10 @@ namespace xCall
 					// DoHotkey reads it.
 					System.Windows.Application.Current.Dispatcher.BeginInvoke(
 									DispatcherPriority.Background,
-									(Action<string>)((string oT) =>
+									(Action<string>)((string oldText) =>
 									{
 										Thread.Sleep(10);
-										DoHotkey(oT);
+										DoHotkey(oldText);
 									}), text);
 				}
 			}
@@ -1747,10 +1747,10 @@ namespace xCall
 		{
 			// A one-shot timer: its handler stops it and sends the Outlook appointments once, 10
 			// seconds later.
-			DispatcherTimer _outlookCalendarTimer = new DispatcherTimer();
-			_outlookCalendarTimer.Interval = new TimeSpan(0, 0, 10);
-			_outlookCalendarTimer.Tick += new EventHandler(OutlookAbsenceTimer);
-			_outlookCalendarTimer.Start();
+			DispatcherTimer outlookCalendarTimer = new DispatcherTimer();
+			outlookCalendarTimer.Interval = new TimeSpan(0, 0, 10);
+			outlookCalendarTimer.Tick += new EventHandler(OutlookAbsenceTimer);
+			outlookCalendarTimer.Start();
 		}
 		private void AddToRedial(string s)
 		{
