@@ -110,17 +110,17 @@ namespace xCall
         /// <summary>
         /// Address and City are not set here and stay null.
         /// </summary>
-        public JournalEntry(string na, string nu, DateTime t, bool inb, int aw, int du, string ch, string ab, string no)
+        public JournalEntry(string name, string number, DateTime time, bool inbound, int answerMode, int durationInSecs, string charge, string answeredBy, string note)
         {
-        	Name = na;
-        	Number = nu;
-			Time = t;
-			Inbound = inb;
-            AnswerMode = aw;
-            DurationInSecs = du;
-			Charge = ch;
-			AnsweredBy = ab;
-            Note = no;
+        	Name = name;
+        	Number = number;
+			Time = time;
+			Inbound = inbound;
+            AnswerMode = answerMode;
+            DurationInSecs = durationInSecs;
+			Charge = charge;
+			AnsweredBy = answeredBy;
+            Note = note;
         }
     }
 }
