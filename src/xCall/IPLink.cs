@@ -56,10 +56,9 @@ namespace xCall
             // tried, or the first address when there is none.
             if (ipaddr.Length > 0)
             {
-                int prt = port;
                 IPAddress addr = Array.Find(ipaddr, a => a.AddressFamily == AddressFamily.InterNetwork) ?? ipaddr[0];
                 Log.W(String.Format("Opening IP {0} on port {1}", addr, port));
-                IPEndPoint remoteEP = new IPEndPoint(addr, prt);
+                IPEndPoint remoteEP = new IPEndPoint(addr, port);
                 try
                 {
                     _socket.Connect(remoteEP);

@@ -33,8 +33,7 @@ namespace xCall
             get 
             { 
                 // Derived from the serialized seconds, for example 125 gives 00:02:05.
-                var ts = new TimeSpan(0, 0, this.DurationInSecs);
-                return ts;
+                return new TimeSpan(0, 0, this.DurationInSecs);
             } 
         }
 

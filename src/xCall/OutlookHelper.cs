@@ -356,8 +356,7 @@ namespace xCall
                     }
                 }
 
-                String strFmt = string.Format(Strings.NotResolved, user);
-                MessageBox.Show(strFmt);
+                MessageBox.Show(string.Format(Strings.NotResolved, user));
             }
             catch (Exception e)
             {
