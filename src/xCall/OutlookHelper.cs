@@ -291,7 +291,7 @@ namespace xCall
             Log.W("Creating new Outlook Contact");
             try
             {
-                Outlook.MAPIFolder FContacts = _application.Session.GetDefaultFolder(Outlook.OlDefaultFolders.olFolderContacts) as Outlook.MAPIFolder;
+                Outlook.MAPIFolder FContacts = _application.Session.GetDefaultFolder(Outlook.OlDefaultFolders.olFolderContacts);
                 Outlook.ContactItem c = FContacts.Items.Add(Outlook.OlItemType.olContactItem) as Outlook.ContactItem;
                 c.FirstName = con.FirstName;
                 c.LastName = con.SecondName;
