@@ -12,19 +12,19 @@ namespace xCall
     public class AutoDiscoveryClient
     {
         private int AutoDiscoveryTimeout = 10000;
-        UdpClient _upd;
+        UdpClient _udp;
         byte[] packetBytes = new byte[] { 0x41, 0x42, 0x43 };
 
         public AutoDiscoveryClient()
         {
-            _upd = new UdpClient();
-            _upd.EnableBroadcast = true;
-            _upd.Client.ReceiveTimeout = AutoDiscoveryTimeout;
+            _udp = new UdpClient();
+            _udp.EnableBroadcast = true;
+            _udp.Client.ReceiveTimeout = AutoDiscoveryTimeout;
         }
 
         ~AutoDiscoveryClient()
         {
-            _upd.Close();
+            _udp.Close();
         }
 
         /// <summary>
@@ -40,10 +40,10 @@ namespace xCall
                 string address;
                 if (!SettingsDlg.S.GetNamedProperty("DiscoveryAddress", out address)) address = "255.255.255.255";
                 IPEndPoint endPoint = new IPEndPoint(IPAddress.Parse(address), port);
-                _upd.Send(packetBytes, packetBytes.Length, endPoint);
+                _udp.Send(packetBytes, packetBytes.Length, endPoint);
                 // Blocks for up to AutoDiscoveryTimeout milliseconds (10 seconds) because
                 // ReceiveTimeout is set in the constructor.
-                byte[] buf = _upd.Receive(ref endPoint);
+                byte[] buf = _udp.Receive(ref endPoint);
 
                 string s = UTF8Encoding.ASCII.GetString(buf, 0, buf.Length);
                 if (s.StartsWith("ACK", StringComparison.Ordinal))
