@@ -113,22 +113,22 @@ namespace xCall
             if (_biGroupDefs == null || _biGroupDefs.Count == 0)
             {
                 _biGroupDefs = new List<GroupDef>();
-                GroupDef nme = new GroupDef();
-                nme.Name = Strings.Favs;
-                nme.IsFav = true;
+                GroupDef group = new GroupDef();
+                group.Name = Strings.Favs;
+                group.IsFav = true;
                 // BIGroups returns the list assigned just above, so each Add goes into
                 // _biGroupDefs.
-                BIGroups.Add(nme);
+                BIGroups.Add(group);
 
-                nme = new GroupDef();
-                nme.Name = Strings.Pool;
-                nme.IsPool = true;
-                BIGroups.Add(nme);
+                group = new GroupDef();
+                group.Name = Strings.Pool;
+                group.IsPool = true;
+                BIGroups.Add(group);
 
-                nme = new GroupDef();
-                nme.IsPlus = true;
-                nme.Name = "+";
-                BIGroups.Add(nme);
+                group = new GroupDef();
+                group.IsPlus = true;
+                group.Name = "+";
+                BIGroups.Add(group);
             }
         }
 
