@@ -37,14 +37,14 @@ namespace xCall
         public bool UseStarter { get; private set; }
         public bool UseExcel { get; private set; }
 
-        public Behaviour(string s, FeatureEnum f1, FeatureEnum f2, FeatureEnum f3, FeatureEnum f4, string id, bool outlook, bool twix, bool starter, bool excel)
+        public Behaviour(string stateName, FeatureEnum f1, FeatureEnum f2, FeatureEnum f3, FeatureEnum f4, string defaultButton, bool outlook, bool twix, bool starter, bool excel)
         {
-            StateName = s;
+            StateName = stateName;
             Feature1 = f1;
             Feature2 = f2;
             Feature3 = f3;
             Feature4 = f4;
-            DefaultButton = id;
+            DefaultButton = defaultButton;
             UseExcel = excel;
             UseTwix = twix;
             UseStarter = starter;
