@@ -74,7 +74,6 @@ namespace xCall {
 				
 			TabItem    ti;
 			TextBox    dial;
-			bool       b;
 			
 			// Shouts go to the general tab at index 0, echoes to the selected tab, and anything
 			// else to the sender's own tab.
@@ -93,9 +92,8 @@ namespace xCall {
 			else
 			{
 			  ti = FindItem(sender);
-			  b = (ti == null);
 			  
-			  if (b)
+			  if (ti == null)
 					dial   = AddHeader(sender);
 				else
 				  dial = ti.Content as TextBox;

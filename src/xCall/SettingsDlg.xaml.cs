@@ -25,8 +25,7 @@ namespace xCall
       int max = Instance.SkinList.Items.Count;
       if ( S.Skin < max )
       {
-        string skin = Instance.SkinList.Items[S.Skin] as string;
-        return skin;
+        return Instance.SkinList.Items[S.Skin] as string;
       }
       return null;
     }
@@ -333,8 +332,7 @@ namespace xCall
       fdlg.DefaultExt = ".xls";
       fdlg.InitialDirectory = "C:\\";
       fdlg.Filter = "Excel documents (.xls)|*.xls";
-      var res = fdlg.ShowDialog();
-      if ( res == true )
+      if ( fdlg.ShowDialog() == true )
       {
         return fdlg.FileName;
       }

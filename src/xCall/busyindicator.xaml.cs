@@ -216,7 +216,7 @@ namespace xCall
             // it.
             if (aLine.IsMain) return false;
 
-            GroupDef currentGroup = _favGroup as GroupDef;
+            GroupDef currentGroup = _favGroup;
 
             if (Tabs.SelectedItem != null)
                 currentGroup = ((TabItem)Tabs.SelectedItem).Tag as GroupDef;
