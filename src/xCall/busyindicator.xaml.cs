@@ -20,9 +20,9 @@ namespace xCall
     {
         /// <summary>
         /// Drives the icon blinking of offering lines every 500 ms. Started by OnChanges and
-        /// stopped by t_Tick itself once no line is offering any more.
+        /// stopped by _blinkTimer_Tick itself once no line is offering any more.
         /// </summary>
-        DispatcherTimer t = new DispatcherTimer();
+        DispatcherTimer _blinkTimer = new DispatcherTimer();
 
         List<GroupDef> _groups;
         GroupDef _poolGroup;
@@ -153,8 +153,8 @@ namespace xCall
             myList.Items.SortDescriptions.Add(
                 new SortDescription("DisplayName", ListSortDirection.Ascending));
 
-            t.Interval = new TimeSpan(0, 0, 0, 0, 500);
-            t.Tick += new EventHandler(t_Tick);
+            _blinkTimer.Interval = new TimeSpan(0, 0, 0, 0, 500);
+            _blinkTimer.Tick += new EventHandler(_blinkTimer_Tick);
         }
 
         public void InitDone()
@@ -281,13 +281,13 @@ namespace xCall
         {
             if (aLine.State == Line.TermStateEnum.Offering)
             {
-                t.Start();
+                _blinkTimer.Start();
             }
 
             Refresh();
         }
 
-        void t_Tick(object sender, EventArgs e)
+        void _blinkTimer_Tick(object sender, EventArgs e)
         {
             bool someOffering = false;
             foreach (Line aLine in LineCollection.Instance)
@@ -308,7 +308,7 @@ namespace xCall
                 }
             }
 
-            if (!someOffering) t.Stop();
+            if (!someOffering) _blinkTimer.Stop();
         }
 
         #region Dragging
@@ -363,17 +363,17 @@ namespace xCall
 
         public void SetDisplayMode() 
         {
-            string ItemTemplate = "Small";
+            string templateKey = "Small";
             switch (SettingsDlg.S.BIDisplayMode)
             {
                 case 0:
-                    ItemTemplate = "Small";                    
+                    templateKey = "Small";                    
                     break;
                 case 1:
-                    ItemTemplate = "Large";                    
+                    templateKey = "Large";                    
                     break;
             }            
-            myList.ItemTemplate = (DataTemplate)this.Resources[ItemTemplate];
+            myList.ItemTemplate = (DataTemplate)this.Resources[templateKey];
 
         }
 
