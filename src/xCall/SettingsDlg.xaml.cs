@@ -166,7 +166,7 @@ namespace xCall
       }
       // If more than 5 inbound entries exist and none has a charge, JournalHeader4 is reset to 0
       // before saving.
-      bool ihCard = false;
+      bool hasCharge = false;
       int count = 0;
       foreach ( JournalEntry je in S.Journal )
       {
@@ -174,10 +174,10 @@ namespace xCall
         {
           count++;
           if ( ! String.IsNullOrEmpty( je.Charge ) )
-            ihCard = true;
+            hasCharge = true;
         }
       }
-      if ( ! ihCard && count > 5 )
+      if ( ! hasCharge && count > 5 )
       {
         S.JournalHeader4 = 0;
       }
