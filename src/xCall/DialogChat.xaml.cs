@@ -238,9 +238,9 @@ namespace xCall {
      		 // send quit message
      		 //-------------------
     
-     		 string sto = string.Format("receiver=\"{0}\"", Uri.EscapeDataString(nam ?? ""));
+     		 string receiver = string.Format("receiver=\"{0}\"", Uri.EscapeDataString(nam ?? ""));
     
-     		 string str = string.Format("<X-call><chat {0} text=\"{1}\" /></X-call>", sto, DisconnectMsg);
+     		 string str = string.Format("<X-call><chat {0} text=\"{1}\" /></X-call>", receiver, DisconnectMsg);
     
      		 MyApp.Link.Send(str);
      	}
@@ -255,7 +255,7 @@ namespace xCall {
 			if ( e.Key == Key.Return )
 			{
 
-		   string sto = "";
+		   string receiver = "";
 
 		   // On the general tab the receiver attribute stays empty.
 		   if (tabControl.SelectedIndex == 0)
@@ -270,7 +270,7 @@ namespace xCall {
 		    if (dlg.IsEnabled)
 		    {
 		     string name = ti.Tag.ToString();
- 		     sto = string.Format("receiver=\"{0}\"", Uri.EscapeDataString(name));
+ 		     receiver = string.Format("receiver=\"{0}\"", Uri.EscapeDataString(name));
  		   }
  		   else
  		   {
@@ -283,7 +283,7 @@ namespace xCall {
 		      
 				// Escaping keeps quotes and markup in the typed text from breaking the attribute;
 				// ReadXML unescapes it.
-				string str = string.Format("<X-call><chat {0} text=\"{1}\" /></X-call>", sto,  Uri.EscapeDataString(txtLine.Text ?? ""));
+				string str = string.Format("<X-call><chat {0} text=\"{1}\" /></X-call>", receiver,  Uri.EscapeDataString(txtLine.Text ?? ""));
 
 				MyApp.Link.Send(str);
 				txtLine.Text = "";
