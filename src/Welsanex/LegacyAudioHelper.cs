@@ -66,7 +66,7 @@ namespace Welsanex
       // free.
       Marshal.StructureToPtr(controlDetails, mixerControlDetails.paDetails, false);
 
-      int ret = mixerSetControlDetails(mixer, ref mixerControlDetails, MIXER_SETCONTROLDETAILSF_VALUE);
+      mixerSetControlDetails(mixer, ref mixerControlDetails, MIXER_SETCONTROLDETAILSF_VALUE);
 
       // Both buffers are freed and the handle closed after the set call whatever it returned.
       Marshal.FreeCoTaskMem(mixerControlDetails.paDetails);
